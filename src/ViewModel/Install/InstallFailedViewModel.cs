@@ -1,0 +1,15 @@
+using Setup.Utilites;
+using Setup.View.Install;
+
+namespace Setup.ViewModel.Install
+{
+    class InstallFailedViewModel : ViewModelBase
+    {
+        public void Retry()
+        {
+            var installViewModel = new InstallViewModel();
+            CacheTool.GetMainWindowViewModel().SwitchView(new InstallView { DataContext = installViewModel });
+            installViewModel.Install(true);
+        }
+    }
+}
