@@ -24,10 +24,12 @@ namespace Setup.Utilites
         public event Action<double> EventProgress;
 
         private string InstallPath => InstallParameter.InstallPath;
+        private DownloadManager downloadManager;
 
         private InstallTool()
         {
             InstallParameter = new InstallParameter();
+            UninstallTool.Instance.EventProgress += Uninstall_EventProgress;
         }
 
         public static InstallTool Instance
@@ -86,7 +88,8 @@ namespace Setup.Utilites
             if (SoftwareConfig.IsOfflineSetup)
             {
                 Random random = new Random();
-                ReleasseResource("ChillShot AI".ToLower() + ".7z", InstallPath, (p) =>
+                Directory.CreateDirectory(Path.GetDirectoryName(zip7StorePath));
+                ReleasseResource("ChillShot AI".ToLower() + ".7z", Path.GetDirectoryName(zip7StorePath), (p) =>
                 {
                     EventProgress?.Invoke(Math.Min(99, p * 100));
                     Thread.Sleep(random.Next(100, 500));
@@ -100,7 +103,7 @@ namespace Setup.Utilites
                 try
                 {
                     LogMessage.Write("download 7z......");
-                    var downloadManager = new DownloadManager();
+                    downloadManager = new DownloadManager();
                     var url = downloadManager.DownLoadURL();
                     if (string.IsNullOrEmpty(url))
                     {
@@ -126,6 +129,7 @@ namespace Setup.Utilites
             if (isSuccess && File.Exists(zip7StorePath))
             {
                 UninstallTool.Instance.Uninstall(true);
+                Directory.CreateDirectory(InstallPath);
                 ReleasseResource("7z.exe", AppDomain.CurrentDomain.BaseDirectory);
                 ReleasseResource("logo.ico", InstallPath);
 
@@ -336,6 +340,11 @@ namespace Setup.Utilites
 
         private void WriteUserRegistry(string name)
         {
+            string protocol = "com.calrivio." + "ChillShot AI".ToLower() + ".oauthredirecturl";
+            var protocolKey = WRegistry.Open(RegistryHive.CurrentUser).OpenOrCreateKey(name + "\\" + protocol);
+            protocolKey.SetValue("", "URL:" + protocol);
+            protocolKey.SetValue("URL Protocol", "");
+            protocolKey.OpenOrCreateKey("shell\\open\\command").SetValue("", "\"" + Path.Combine(InstallPath, "ChillShot AI.exe") + "\" \"%1\"");
         }
 
         private void CheckRunningExe()
@@ -389,6 +398,7 @@ namespace Setup.Utilites
 
         internal void CancelInstall()
         {
+            downloadManager?.Cancel();
         }
         private static readonly object _lockInit = new object();
     }

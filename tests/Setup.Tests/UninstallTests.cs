@@ -43,6 +43,7 @@ namespace Setup.Tests
             typeof(InstallTool).GetMethod("WriteRegistry", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(InstallTool.Instance, null);
             Assert.Equal(installPath, localMachine.OpenKey(UninstallKey).GetValue("InstallLocation"));
             Assert.NotNull(currentUser.OpenKey(RunKey).GetValue("ChillShot AI"));
+            Assert.Equal("\"" + files[0] + "\" \"%1\"", currentUser.OpenKey(UrlHandlerKey + @"\shell\open\command").GetValue(""));
 
             UninstallTool.Instance.Uninstall(false);
 

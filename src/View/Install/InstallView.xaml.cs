@@ -15,5 +15,10 @@ namespace Setup.View.Install
         {
             ((InstallViewModel)DataContext).Install(false);
         }
+
+        private void Cancel_Click(object sender, RoutedEventArgs e)
+        {
+            ((InstallViewModel)DataContext).Cancel();
+        }
     }
 }

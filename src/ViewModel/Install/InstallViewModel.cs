@@ -47,5 +47,10 @@ namespace Setup.ViewModel.Install
             IsInstalling = true;
             Task.Run(() => InstallTool.Instance.DownloadInstall(isRetry));
         }
+
+        public void Cancel()
+        {
+            InstallTool.Instance.CancelInstall();
+        }
     }
 }
