@@ -3,7 +3,7 @@ using Setup.View.Install;
 
 namespace Setup.ViewModel.Install
 {
-    class InstallFailedViewModel : ViewModelBase
+    class InstallFailedViewModel
     {
         public void Retry()
         {
