@@ -210,9 +210,11 @@ namespace Setup.Utilites
             string destPath = Path.Combine(targetFolder, name);
             if (File.Exists(destPath))
             {
+                s.Dispose();
                 return true;
             }
             //Saving file to destination path
+            using (s)
             using (FileStream wr = new FileStream(destPath, FileMode.CreateNew, FileAccess.ReadWrite))
             {
                 //initializing buffer stream.
@@ -351,7 +353,7 @@ namespace Setup.Utilites
         {
             foreach (var file in Directory.GetFiles(InstallPath, "*.exe", SearchOption.AllDirectories))
             {
-                StopProcess(Path.GetFileNameWithoutExtension(file));
+                StopProcess(Path.GetFileNameWithoutExtension(file), file);
             }
             var files = Directory.GetFiles(InstallPath, "*.*", SearchOption.AllDirectories);
             if (files.Length > 0)
@@ -381,9 +383,9 @@ namespace Setup.Utilites
             }
         }
 
-        private void StopProcess(string name)
+        private void StopProcess(string name, string file)
         {
-            foreach (var process in Process.GetProcessesByName(name))
+            foreach (var process in Process.GetProcessesByName(name).Where(p => UninstallTool.IsStartedFrom(p, file)))
             {
                 try
                 {

@@ -133,8 +133,8 @@ namespace Setup.Utilites
                 regKey?.DeleteValue(Path.Combine(InstallPath, "uninstall.exe"));
 
                 registry = WRegistry.Open(RegistryHive.CurrentUser);
-                regKey = registry.OpenOrCreateKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
-                regKey.DeleteValue("ChillShot AI");
+                regKey = registry.OpenKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
+                regKey?.DeleteValue("ChillShot AI");
 
                 // right menu
                 List<string> uploadMenuExt = new List<string>();
@@ -143,10 +143,10 @@ namespace Setup.Utilites
                 uploadMenuExt.Add("jpeg");
                 foreach (string ext in uploadMenuExt)
                 {
-                    regKey = registry.OpenOrCreateKey(@"Software\Classes\SystemFileAssociations\." + ext + @"\shell");
+                    regKey = registry.OpenKey(@"Software\Classes\SystemFileAssociations\." + ext + @"\shell");
                     for (int i = 1; i < 4; i++)
                     {
-                        regKey.DeleteSubKeyTree(string.Format("ChillShot AI{0}", i));
+                        regKey?.DeleteSubKeyTree(string.Format("ChillShot AI{0}", i));
                     }
                 }
             }
@@ -161,7 +161,7 @@ namespace Setup.Utilites
         {
             try
             {
-                var reg = WRegistry.Open(RegistryHive.CurrentUser).OpenOrCreateKey(name);
+                var reg = WRegistry.Open(RegistryHive.CurrentUser).OpenKey(name);
                 reg?.DeleteSubKeyTree("com.calrivio." + "ChillShot AI".ToLower() + ".oauthredirecturl");
             }
             catch (Exception ex)
@@ -224,7 +224,7 @@ namespace Setup.Utilites
                 // Check if it's an exe
                 if (file.EndsWith(".exe"))
                 {
-                    Process[] prs = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(file));
+                    Process[] prs = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(file)).Where(p => IsStartedFrom(p, file)).ToArray();
                     List<int> ids = new List<int>();
                     foreach (Process pr in prs)
                     {
@@ -251,6 +251,18 @@ namespace Setup.Utilites
                 LogMessage.Write("end <" + Path.GetFileNameWithoutExtension(file) + ">: " + ex.Message);
             }
             return isCompleted;
+        }
+
+        internal static bool IsStartedFrom(Process process, string file)
+        {
+            try
+            {
+                return string.Equals(process.MainModule.FileName, Path.GetFullPath(file), StringComparison.OrdinalIgnoreCase);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         private bool DeleteFile(string file)

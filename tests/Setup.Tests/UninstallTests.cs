@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Microsoft.Win32;
@@ -44,8 +45,13 @@ namespace Setup.Tests
             Assert.Equal(installPath, localMachine.OpenKey(UninstallKey).GetValue("InstallLocation"));
             Assert.NotNull(currentUser.OpenKey(RunKey).GetValue("ChillShot AI"));
             Assert.Equal("\"" + files[0] + "\" \"%1\"", currentUser.OpenKey(UrlHandlerKey + @"\shell\open\command").GetValue(""));
+            var running = StartInstalledAndUnrelated(installPath);
 
             UninstallTool.Instance.Uninstall(false);
+
+            Assert.True(running[0].WaitForExit(5000));
+            Assert.False(running[1].HasExited);
+            running[1].Kill();
 
             Assert.False(Directory.Exists(installPath));
             Assert.Null(localMachine.OpenKey(UninstallKey));
@@ -55,6 +61,36 @@ namespace Setup.Tests
             Assert.Equal(100, progress);
             Assert.Contains("Deleted: " + files[0], log);
             Assert.Contains("Deleted: " + files[1], log);
+        }
+
+        [Fact]
+        public void InstallCheckRunningExe_EndsOnlyProgramsStartedFromInstallFolder()
+        {
+            string installPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "ChillShot AI");
+            Directory.CreateDirectory(installPath);
+            var running = StartInstalledAndUnrelated(installPath);
+            InstallTool.Instance.InstallParameter.InstallPath = installPath;
+
+            try
+            {
+                typeof(InstallTool).GetMethod("CheckRunningExe", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(InstallTool.Instance, null);
+            }
+            catch (TargetInvocationException ex) when (ex.InnerException is ArgumentException)
+            {
+                // Mono refuses the empty search pattern of its last loop, which .NET Framework reads as no match
+            }
+
+            Assert.True(running[0].WaitForExit(5000));
+            Assert.False(running[1].HasExited);
+            running[1].Kill();
+        }
+
+        // a program in the install folder, and an unrelated one of the same name
+        private static Process[] StartInstalledAndUnrelated(string installPath)
+        {
+            string file = Path.Combine(installPath, "sleep.exe");
+            File.Copy("/bin/sleep", file);
+            return new[] { Process.Start(file, "60"), Process.Start("sleep", "60") };
         }
     }
 }
