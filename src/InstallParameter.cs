@@ -2,10 +2,10 @@ namespace Setup.Utilites
 {
     class InstallParameter
     {
-        public bool IsAutoSatrt { get; set; }
+        public bool IsAutoStart { get; set; }
 
         public string InstallPath { get; set; }
 
-        public bool IsCreateDesktopShouCut { get; set; }
+        public bool IsCreateDesktopShortcut { get; set; }
     }
 }

@@ -89,7 +89,7 @@ namespace Setup.Utilites
             {
                 Random random = new Random();
                 Directory.CreateDirectory(Path.GetDirectoryName(zip7StorePath));
-                ReleasseResource("ChillShot AI".ToLower() + ".7z", Path.GetDirectoryName(zip7StorePath), (p) =>
+                ReleaseResource("ChillShot AI".ToLower() + ".7z", Path.GetDirectoryName(zip7StorePath), (p) =>
                 {
                     EventProgress?.Invoke(Math.Min(99, p * 100));
                     Thread.Sleep(random.Next(100, 500));
@@ -130,8 +130,8 @@ namespace Setup.Utilites
             {
                 UninstallTool.Instance.Uninstall(true);
                 Directory.CreateDirectory(InstallPath);
-                ReleasseResource("7z.exe", AppDomain.CurrentDomain.BaseDirectory);
-                ReleasseResource("logo.ico", InstallPath);
+                ReleaseResource("7z.exe", AppDomain.CurrentDomain.BaseDirectory);
+                ReleaseResource("logo.ico", InstallPath);
 
                 LogMessage.Write("extracting 7z......");
                 var zip = new ZIP.ZIP_7z();
@@ -195,7 +195,7 @@ namespace Setup.Utilites
             EventProgress?.Invoke(obj * uninstallProgress);
         }
 
-        private bool ReleasseResource(string name, string targetFolder, Action<double> progress = null)
+        private bool ReleaseResource(string name, string targetFolder, Action<double> progress = null)
         {
             //Get the resource name (so you don't have to hard code it)
             //Requires the filename passed to this method to be unique.
@@ -258,7 +258,7 @@ namespace Setup.Utilites
             {
                 LogMessage.Write("create shortcut......");
 
-                if (InstallParameter.IsCreateDesktopShouCut)
+                if (InstallParameter.IsCreateDesktopShortcut)
                 {
                     try
                     {
@@ -325,7 +325,7 @@ namespace Setup.Utilites
                 uninstall.SetValue("URLUpdateInfo", "https://www.vendor.example/");
 
                 // auto start
-                if (InstallParameter.IsAutoSatrt)
+                if (InstallParameter.IsAutoStart)
                 {
                     var runRegistry = WRegistry.Open(RegistryHive.CurrentUser).OpenOrCreateKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
                     string exePath = Path.Combine(InstallParameter.InstallPath, "ChillShot AI.exe");

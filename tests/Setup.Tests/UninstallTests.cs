@@ -40,7 +40,7 @@ namespace Setup.Tests
 
             // register the folder as InstallTool does after extracting
             InstallTool.Instance.InstallParameter.InstallPath = installPath;
-            InstallTool.Instance.InstallParameter.IsAutoSatrt = true;
+            InstallTool.Instance.InstallParameter.IsAutoStart = true;
             typeof(InstallTool).GetMethod("WriteRegistry", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(InstallTool.Instance, null);
             Assert.Equal(installPath, localMachine.OpenKey(UninstallKey).GetValue("InstallLocation"));
             Assert.NotNull(currentUser.OpenKey(RunKey).GetValue("ChillShot AI"));
