@@ -190,9 +190,9 @@ namespace Setup.Utilites
             }
         }
 
-        private void Uninstall_EventProgress(double obj)
+        private void Uninstall_EventProgress(double progress)
         {
-            EventProgress?.Invoke(obj * uninstallProgress);
+            EventProgress?.Invoke(progress * uninstallProgress);
         }
 
         private bool ReleaseResource(string name, string targetFolder, Action<double> progress = null)
@@ -247,9 +247,9 @@ namespace Setup.Utilites
             });
         }
 
-        private void DownloadProgress(double arg1, long arg2, double arg3, string arg4)
+        private void DownloadProgress(double percent, long bytesReceived, double speed, string speedText)
         {
-            EventProgress.Invoke(arg1);
+            EventProgress.Invoke(percent);
         }
 
         private void CreateShortcut()

@@ -60,7 +60,7 @@ namespace Setup.Utilites
             }
         }
 
-        double progress1 = 20;
+        double deleteFilesStartProgress = 20;
         public void Uninstall(bool isUninstallBeforeInstall)
         {
             LogMessage.Write("uninstalling......");
@@ -76,7 +76,7 @@ namespace Setup.Utilites
             }
 
             double progress = 0;
-            while (progress < progress1)
+            while (progress < deleteFilesStartProgress)
             {
                 Thread.Sleep(50);
                 ++progress;
@@ -181,8 +181,8 @@ namespace Setup.Utilites
 
             var files = Directory.GetFiles(InstallPath, "*.*", SearchOption.AllDirectories);
             LogMessage.Write($"delete file count: {files.Count()}");
-            double progress = progress1;
-            double perFileNeedProgress = (99 - progress1) / files.Count();
+            double progress = deleteFilesStartProgress;
+            double perFileNeedProgress = (99 - deleteFilesStartProgress) / files.Count();
             foreach (var file in files)
             {
                 if (DeleteFile(file))
