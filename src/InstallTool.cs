@@ -135,7 +135,7 @@ namespace Setup.Utilites
 
                 LogMessage.Write("extracting 7z......");
                 var zip = new ZIP.ZIP_7z();
-                zip.DeCompress(zip7StorePath, InstallPath, 1);
+                zip.DeCompress(zip7StorePath, InstallPath, ProcessWindowStyle.Hidden);
                 if (File.Exists(Path.Combine(InstallPath, "ChillShot AI.exe")))
                 {
                     var installUninstallExePath = Path.Combine(InstallPath, "uninstall.exe");

@@ -6,12 +6,12 @@ namespace Setup.Utilites.ZIP
 {
     class ZIP_7z
     {
-        public void DeCompress(string archive, string outputFolder, int windowStyle)
+        public void DeCompress(string archive, string outputFolder, ProcessWindowStyle windowStyle)
         {
             var startInfo = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "7z.exe"),
                 $"x \"{archive}\" -o\"{outputFolder}\" -y")
             {
-                WindowStyle = (ProcessWindowStyle)windowStyle
+                WindowStyle = windowStyle
             };
             using (var process = Process.Start(startInfo))
             {

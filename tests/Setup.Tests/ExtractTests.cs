@@ -32,7 +32,7 @@ namespace Setup.Tests
             }
             string installPath = Path.Combine(folder, "ChillShot AI");
 
-            new ZIP_7z().DeCompress(archive, installPath, 1);
+            new ZIP_7z().DeCompress(archive, installPath, ProcessWindowStyle.Hidden);
 
             Assert.Equal("exe", File.ReadAllText(Path.Combine(installPath, "ChillShot AI.exe")));
             Assert.Equal("data", File.ReadAllText(Path.Combine(installPath, "lib", "data.txt")));
